@@ -1,0 +1,26 @@
+internal class InstanceCounter
+{
+    private static InstanceCounter m_inst;
+    private uint m_count;
+
+    private InstanceCounter()
+    {
+        m_count = 1u;
+    }
+
+    public static InstanceCounter Instance()
+    {
+        if (m_inst == null)
+        {
+            m_inst = new InstanceCounter();
+        }
+        return m_inst;
+    }
+
+    public uint Up()
+    {
+        uint current = m_count;
+        m_count = current + 1u;
+        return current;
+    }
+}

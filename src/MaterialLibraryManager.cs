@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using autodesk.cloudplatform.package;
+using autodesk.platform.assets;
+
+using log4net;
+using ExtractorUtility;
+
+namespace RVT2LMV
+{
+    public partial class MaterialLibraryManager : IDisposable
+    {
+        private static readonly ILog Log = log4net.LogManager.GetLogger(typeof(MaterialLibraryManager));
+        unsafe IAssetLibraryManager* m_libMgr;
+        unsafe IAssetLibrary* m_assetLib;
+        string m_overrideConfigFolder;
+
+        public unsafe MaterialLibraryManager()
+        {
+            m_libMgr = null;
+            m_assetLib = null;
+            m_overrideConfigFolder = null;
+        }
+
+        #region IDisposable Members
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        virtual protected void Dispose(Boolean A_0)
+        {
+            if (A_0)
+            {
+                Finish();
+                if (m_overrideConfigFolder != null && Directory.Exists(m_overrideConfigFolder))
+                {
+                    Directory.Delete(m_overrideConfigFolder, true);
+                }
+            }
+        }
+        #endregion
+
+        #region Private Helper
+        private string PrepareProteinMaterialLibraryOverrideConfigFolder(string systemLibraryFolderPath)
+        {
+            if (!string.IsNullOrEmpty(systemLibraryFolderPath) && Directory.Exists(systemLibraryFolderPath))
+            {
+                Log.InfoFormat("Override material library path: {0}", systemLibraryFolderPath);
+                string tmpConiguFolderPath = Path.Combine(Path.GetTempPath(), "revit_extractor_protein_override");
+                if (Directory.Exists(tmpConiguFolderPath))
+                {
+                    Directory.Delete(tmpConiguFolderPath, true);
+                }
+                Directory.CreateDirectory(tmpConiguFolderPath);
+                m_overrideConfigFolder = tmpConiguFolderPath;
+                
+                // Create files 1 to 3
+                string content = string.Format(@"TexturePath = {0}", Path.Combine(systemLibraryFolderPath, "assetlibrary_base.fbm"));
+                for (int ii = 1; ii < 4; ++ii)
+                {
+                    string ppathStr = string.Format(@"{0}", ii);
+                    ppathStr = Path.Combine(tmpConiguFolderPath, ppathStr);
+                    StreamWriter sw = new System.IO.StreamWriter(ppathStr);
+                    sw.Write(content);
+                    sw.Close();
+                }
+
+                // Create <app-id>
+                content = string.Format(@"LibraryPaths = {0}", Path.Combine(systemLibraryFolderPath, "assetlibrary_base.adsklib"));
+                string pathStr = string.Format(@"{0}", 2023u);
+                pathStr = Path.Combine(tmpConiguFolderPath, pathStr);
+                StreamWriter sw1 = new System.IO.StreamWriter(pathStr);
+                sw1.Write(content);
+                sw1.Close();
+                Log.InfoFormat("Prepared configuration files for override material library path in folder: {0}", tmpConiguFolderPath);
+
+                return tmpConiguFolderPath;
+            }
+            Log.InfoFormat("Empty or non-exist override material library path: {0}", systemLibraryFolderPath);
+            return null;
+        }
+        #endregion
+    }
+
+}
