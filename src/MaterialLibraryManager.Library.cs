@@ -1,0 +1,7 @@
+namespace RVT2LMV
+{
+    public partial class MaterialLibraryManager
+    {
+        void Finish() { }
+    }
+}
