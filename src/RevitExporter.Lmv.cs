@@ -1,15 +1,221 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.ExtractorUtility;
+using Autodesk.ExtractorUtility.Log;
 using Autodesk.Revit.DB;
+using ExtractorToolkitInterop;
+using autodesk.cloudplatform.package;
 
 namespace RVT2LMV
 {
     public partial class RevitExporter
     {
-        public virtual RenderNodeAction OnViewBegin(ViewNode node) { throw new NotImplementedException(); }
+        /// <summary>
+        /// An exporter writing the package of one 3D view into the output folder. Only the master
+        /// view exports rooms and spaces. Realistic views export appearance materials, others
+        /// simple colours.
+        /// </summary>
+        public unsafe RevitExporter(Document doc, View3D view, string rootDir, bool isMasterView)
+        {
+            m_doc = doc;
+            m_view = view;
+            m_rootDir = rootDir;
+            m_isMasterView = isMasterView;
+            m_messages = new List<GeometryNodeMessage>();
+            m_dbManager = PropDbHospice.Instance().GetDbManager(doc);
+
+            PackagePath = Path.Combine(rootDir, string.Join("_", view.Name.Split(Path.GetInvalidFileNameChars())) + ".json");
+            m_package = Package.Create(PackagePath);
+            m_treeRoot = Package.GetRoot(m_package);
+            m_nodeStacks = std.NodeStack.Create();
+            NativeHelpers.PushStack(m_nodeStacks, m_treeRoot);
+            m_viewId = std.wstring.Create(view.UniqueId);
+
+            m_matManager = new MaterialManager(m_package, rootDir);
+            m_matManager.setIsUsingSimpleMaterials(view.DisplayStyle != DisplayStyle.Realistic);
+            m_matManager.Initialize(doc, view);
+        }
+
+        /// <summary>
+        /// The file the package is saved to.
+        /// </summary>
+        public string PackagePath { get; }
+
+        /// <summary>
+        /// Errors met while exporting elements.
+        /// </summary>
+        public IList<GeometryNodeMessage> Messages
+        {
+            get { return m_messages; }
+        }
+
+        public virtual unsafe RenderNodeAction OnViewBegin(ViewNode node)
+        {
+            using (var PerformanceAccumulator = new AccumulativeLogTimer.Accumulator("RVT2LMV::RevitExporter::OnViewBegin"))
+            {
+                AddCamera(node);
+                // Elements of the view are written under a node of their own, popped in OnViewEnd.
+                NativeHelpers.PushStack(m_nodeStacks, InstanceTreeNode.AddChild(m_package, m_treeRoot, m_view.Name, null));
+            }
+            GC.KeepAlive(this);
+            return RenderNodeAction.Proceed;
+        }
+
         public virtual RenderNodeAction OnLinkBegin(LinkNode node) { throw new NotImplementedException(); }
-        public virtual void Finish() { throw new NotImplementedException(); }
-        private void WriteInstanceGeometryIntoLMV(Element elem, InstanceGeometry geometry) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// Commits the property database and saves the package with its camera, scene box and units.
+        /// </summary>
+        public virtual unsafe void Finish()
+        {
+            using (var PerformanceAccumulator = new AccumulativeLogTimer.Accumulator("RVT2LMV::RevitExporter::Finish"))
+            {
+                m_dbManager?.CommitTransaction();
+                if (m_camera != null)
+                    Package.SetCamera(m_package, m_camera);
+                if (m_isSceneBboxInitialized)
+                    Package.SetSceneBox(m_package, m_sceneBboxMin, m_sceneBboxMax);
+                string units;
+                if (!m_rvtLmvUnitMap.TryGetValue(m_doc.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId(), out units))
+                    units = "foot";
+                Package.SetUnits(m_package, units);
+                Package.Save(m_package);
+                Log.InfoFormat("Package of view {0} saved to {1}", m_view.Name, PackagePath);
+            }
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// Writes an element as a node under the stack top, tied to its entity, with its own and
+        /// its sub-instances' geometry placed by the transforms of the links it sits in.
+        /// </summary>
+        private unsafe void WriteInstanceGeometryIntoLMV(Element elem, InstanceGeometry geometry)
+        {
+            var parent = (InstanceTreeNode*)*(long*)NativeHelpers.GetStackTop(m_nodeStacks);
+            InstanceTreeNode* node = InstanceTreeNode.AddChild(m_package, parent, elem.Name, ToMatrix(geometry.Transform));
+            LinkGNodeToPropertyDb(elem, node);
+
+            Transform linkTransform = Transform.Identity;
+            foreach (RevitLinkInstance link in m_links.Reverse())
+                linkTransform = linkTransform.Multiply(link.GetTotalTransform());
+            WriteInstance(node, geometry, linkTransform);
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// A symbol's geometry is written once and its later instances reuse it, unless the
+        /// element is cut. Sub-instances get child nodes with their composed transforms.
+        /// </summary>
+        private unsafe void WriteInstance(InstanceTreeNode* node, InstanceGeometry geometry, Transform parentTransform)
+        {
+            Transform transform = geometry.Transform == null ? parentTransform : parentTransform.Multiply(geometry.Transform);
+            bool isShared = !string.IsNullOrEmpty(geometry.SymbolUniqueId) && !m_isCurrentElementCut;
+            SharedSymbolData symbolData;
+            if (isShared && m_symbols.TryGetValue(geometry.SymbolUniqueId, out symbolData))
+            {
+                foreach (var materialData in symbolData.GeoData)
+                    foreach (GeometryData data in materialData.Value)
+                        AddFragment(node, data, materialData.Key, transform);
+            }
+            else
+            {
+                symbolData = isShared ? new SharedSymbolData(geometry.SymbolUniqueId) : null;
+                foreach (var mesh in geometry.Geometry)
+                {
+                    IList<Double3> vertices = mesh.Value.GetVertices();
+                    string name = Package.AddMesh(m_package, vertices, mesh.Value.GetNormals(), mesh.Value.GetUvs(), mesh.Value.GetFacets());
+                    AddGeometry(node, name, vertices, (int)mesh.Key, transform, symbolData);
+                }
+                foreach (var curves in geometry.CurvesList)
+                {
+                    var polylines = curves.Value.Select(points => (IList<Double3>)points.Select(TriMesh.ToDouble3).ToList()).ToList();
+                    AddGeometry(node, Package.AddLines(m_package, polylines), polylines.SelectMany(points => points), (int)curves.Key, transform, symbolData);
+                }
+                if (geometry.SpatialMesh != null && geometry.SpatialMesh.IsValid())
+                {
+                    var vertices = geometry.SpatialMesh.vertices.Select(TriMesh.ToDouble3).ToList();
+                    string name = Package.AddMesh(m_package, vertices, new List<Double3>(), new List<ExtractorToolkitInterop.UV>(), geometry.SpatialMesh.facets);
+                    AddGeometry(node, name, vertices, m_matManager.defaultColorIndexFor3D, transform, null);
+                }
+                if (symbolData != null)
+                    m_symbols[geometry.SymbolUniqueId] = symbolData;
+            }
+
+            foreach (InstanceGeometry sub in geometry.SubInstances)
+            {
+                if (!InstanceGeometry.IsValid(sub))
+                    continue;
+                string name = GetCurrentDocument().GetElement(new ElementId(sub.SymbolId))?.Name ?? sub.SymbolId.ToString();
+                WriteInstance(InstanceTreeNode.AddChild(m_package, node, name, ToMatrix(sub.Transform)), sub, transform);
+            }
+        }
+
+        private unsafe void AddGeometry(InstanceTreeNode* node, string name, IEnumerable<Double3> points, int material, Transform transform, SharedSymbolData symbolData)
+        {
+            var min = new Float3();
+            var max = new Float3();
+            min.Set(float.MaxValue, float.MaxValue, float.MaxValue);
+            max.Set(float.MinValue, float.MinValue, float.MinValue);
+            foreach (Double3 p in points)
+            {
+                min.Set(Math.Min(min.Get(0), (float)p.X), Math.Min(min.Get(1), (float)p.Y), Math.Min(min.Get(2), (float)p.Z));
+                max.Set(Math.Max(max.Get(0), (float)p.X), Math.Max(max.Get(1), (float)p.Y), Math.Max(max.Get(2), (float)p.Z));
+            }
+            var data = new GeometryData(name, new KeyValuePair<Float3, Float3>(min, max));
+            symbolData?.AddGeometryData(material, data);
+            AddFragment(node, data, material, transform);
+        }
+
+        /// <summary>
+        /// Places a geometry under the node; its box, moved by the transform, grows the scene box.
+        /// </summary>
+        private unsafe void AddFragment(InstanceTreeNode* node, GeometryData data, int material, Transform transform)
+        {
+            Float3 boxMin = data.BoundingBox.Key, boxMax = data.BoundingBox.Value;
+            var corners = Enumerable.Range(0, 8).Select(i => transform.OfPoint(new XYZ(
+                (i & 1) == 0 ? boxMin.Get(0) : boxMax.Get(0), (i & 2) == 0 ? boxMin.Get(1) : boxMax.Get(1), (i & 4) == 0 ? boxMin.Get(2) : boxMax.Get(2)))).ToList();
+            var min = new Float3();
+            var max = new Float3();
+            min.Set((float)corners.Min(c => c.X), (float)corners.Min(c => c.Y), (float)corners.Min(c => c.Z));
+            max.Set((float)corners.Max(c => c.X), (float)corners.Max(c => c.Y), (float)corners.Max(c => c.Z));
+            InstanceTreeNode.AddFragment(node, data.Name, material, ToMatrix(transform), min, max);
+
+            if (!m_isSceneBboxInitialized)
+            {
+                m_sceneBboxMin.Set(min.Get(0), min.Get(1), min.Get(2));
+                m_sceneBboxMax.Set(max.Get(0), max.Get(1), max.Get(2));
+            }
+            ExtendBy(min, max);
+        }
+
+        /// <summary>
+        /// The basis columns then the origin; null for no transform.
+        /// </summary>
+        private static double[] ToMatrix(Transform transform)
+        {
+            return transform == null ? null : new[] { transform.BasisX, transform.BasisY, transform.BasisZ, transform.Origin }.SelectMany(v => new[] { v.X, v.Y, v.Z }).ToArray();
+        }
+
         private bool IsBoundingBoxIntersectWithSectionBox(BoundingBoxXYZ bbox) { throw new NotImplementedException(); }
-        private void ReleaseNativeResources() { }
+
+        /// <summary>
+        /// Frees what the constructor allocated; safe from the finalizer and when called twice.
+        /// </summary>
+        private unsafe void ReleaseNativeResources()
+        {
+            m_matManager?.Dispose();
+            m_matManager = null;
+            std.NodeStack.Release(m_nodeStacks);
+            m_nodeStacks = null;
+            if (m_viewId != null)
+                UnsafeBuffer.@delete((byte*)m_viewId, 32);
+            m_viewId = null;
+            Package.Release(m_package);
+            m_package = null;
+            m_treeRoot = null;
+            m_nextNode = null;
+        }
     }
 }
