@@ -50,6 +50,27 @@ public static class ExampleModel
         var turned = Transform.CreateRotationZ(Math.PI / 2);
         turned.Origin = new XYZ(20, 3, 0);
         doc.Add(new FamilyInstance(table, turned) { Name = "Table B", Category = furniture });
+
+        var linked = new Document("linked.rvt", true);
+        linked.Add(new Element { Name = "Linked Column" }).Geometry.Add(Box(new XYZ(0, 0, 0), new XYZ(1, 1, 8), ElementId.InvalidElementId));
+        doc.Add(new RevitLinkInstance(linked, Transform.CreateTranslation(new XYZ(0, 20, 0))) { Name = "Linked Model" });
+
+        var existing = doc.Add(new Element { Name = "Existing" });
+        var newConstruction = doc.Add(new Element { Name = "New Construction" });
+        var phase = new InternalDefinition(BuiltInParameter.VIEW_PHASE, "Phase", BuiltInParameterGroup.PG_PHASING);
+        var roomPhase = new InternalDefinition(BuiltInParameter.ROOM_PHASE, "Phase", BuiltInParameterGroup.PG_PHASING);
+        view.AddParameter(new Parameter(phase, newConstruction.Id));
+        var room = doc.Add(new Autodesk.Revit.DB.Architecture.Room { Name = "Office" });
+        room.AddParameter(new Parameter(roomPhase, newConstruction.Id));
+        room.Geometry.Add(Box(new XYZ(0, 1, 0), new XYZ(10, 10, 9), ElementId.InvalidElementId));
+        var space = doc.Add(new Autodesk.Revit.DB.Mechanical.Space { Name = "Plenum" });
+        space.AddParameter(new Parameter(roomPhase, existing.Id));
+        space.Geometry.Add(Box(new XYZ(10, 1, 9), new XYZ(20, 10, 10), ElementId.InvalidElementId));
+
+        // The section box holds Table B whole and crosses Table A.
+        var section = doc.Add(new View3D { Name = "Section View", Orientation = view.Orientation });
+        section.AddParameter(new Parameter(phase, newConstruction.Id));
+        section.SectionBox = new BoundingBoxXYZ { Min = new XYZ(6.5, -8, -1), Max = new XYZ(21, 18, 11) };
         return doc;
     }
 }

@@ -56,14 +56,33 @@ namespace RVT2LMV
             using (var PerformanceAccumulator = new AccumulativeLogTimer.Accumulator("RVT2LMV::RevitExporter::OnViewBegin"))
             {
                 AddCamera(node);
+                m_isSectionBoxEnabled = m_view.IsSectionBoxActive;
+                m_sectionBox = m_isSectionBoxEnabled ? m_view.GetSectionBox() : null;
                 // Elements of the view are written under a node of their own, popped in OnViewEnd.
                 NativeHelpers.PushStack(m_nodeStacks, InstanceTreeNode.AddChild(m_package, m_treeRoot, m_view.Name, null));
+                ExportSpatialElements(m_view);
             }
             GC.KeepAlive(this);
             return RenderNodeAction.Proceed;
         }
 
-        public virtual RenderNodeAction OnLinkBegin(LinkNode node) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Elements of the linked document are looked up in it and written under a link node
+        /// carrying the link's transform; OnLinkEnd pops both.
+        /// </summary>
+        public virtual unsafe RenderNodeAction OnLinkBegin(LinkNode node)
+        {
+            using (var PerformanceAccumulator = new AccumulativeLogTimer.Accumulator("RVT2LMV::RevitExporter::OnLinkBegin"))
+            {
+                Document linkedDoc = node.GetDocument();
+                m_linkedDocs.Push(linkedDoc);
+                var parent = (InstanceTreeNode*)*(long*)NativeHelpers.GetStackTop(m_nodeStacks);
+                NativeHelpers.PushStack(m_nodeStacks, InstanceTreeNode.AddChild(m_package, parent, linkedDoc.PathName, ToMatrix(node.GetTransform())));
+                Log.DebugFormat("RVT2LMV::RevitExporter::OnLinkBegin of document {0}", linkedDoc.PathName);
+            }
+            GC.KeepAlive(this);
+            return RenderNodeAction.Proceed;
+        }
 
         /// <summary>
         /// Commits the property database and saves the package with its camera, scene box and units.
@@ -174,8 +193,7 @@ namespace RVT2LMV
         private unsafe void AddFragment(InstanceTreeNode* node, GeometryData data, int material, Transform transform)
         {
             Float3 boxMin = data.BoundingBox.Key, boxMax = data.BoundingBox.Value;
-            var corners = Enumerable.Range(0, 8).Select(i => transform.OfPoint(new XYZ(
-                (i & 1) == 0 ? boxMin.Get(0) : boxMax.Get(0), (i & 2) == 0 ? boxMin.Get(1) : boxMax.Get(1), (i & 4) == 0 ? boxMin.Get(2) : boxMax.Get(2)))).ToList();
+            var corners = Corners(new XYZ(boxMin.Get(0), boxMin.Get(1), boxMin.Get(2)), new XYZ(boxMax.Get(0), boxMax.Get(1), boxMax.Get(2)), transform);
             var min = new Float3();
             var max = new Float3();
             min.Set((float)corners.Min(c => c.X), (float)corners.Min(c => c.Y), (float)corners.Min(c => c.Z));
@@ -198,7 +216,29 @@ namespace RVT2LMV
             return transform == null ? null : new[] { transform.BasisX, transform.BasisY, transform.BasisZ, transform.Origin }.SelectMany(v => new[] { v.X, v.Y, v.Z }).ToArray();
         }
 
-        private bool IsBoundingBoxIntersectWithSectionBox(BoundingBoxXYZ bbox) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The eight corners of a box, moved by the transform.
+        /// </summary>
+        private static List<XYZ> Corners(XYZ min, XYZ max, Transform transform)
+        {
+            return Enumerable.Range(0, 8).Select(i => transform.OfPoint(new XYZ(
+                (i & 1) == 0 ? min.X : max.X, (i & 2) == 0 ? min.Y : max.Y, (i & 4) == 0 ? min.Z : max.Z))).ToList();
+        }
+
+        /// <summary>
+        /// True when the element's box, taken into the section box's frame, overlaps the section
+        /// box without lying wholly inside it.
+        /// </summary>
+        private bool IsBoundingBoxIntersectWithSectionBox(BoundingBoxXYZ bbox)
+        {
+            var corners = Corners(bbox.Min, bbox.Max, m_sectionBox.Transform.Inverse.Multiply(bbox.Transform));
+            var min = new XYZ(corners.Min(c => c.X), corners.Min(c => c.Y), corners.Min(c => c.Z));
+            var max = new XYZ(corners.Max(c => c.X), corners.Max(c => c.Y), corners.Max(c => c.Z));
+            XYZ sectionMin = m_sectionBox.Min, sectionMax = m_sectionBox.Max;
+            bool overlaps = min.X <= sectionMax.X && max.X >= sectionMin.X && min.Y <= sectionMax.Y && max.Y >= sectionMin.Y && min.Z <= sectionMax.Z && max.Z >= sectionMin.Z;
+            bool inside = min.X >= sectionMin.X && max.X <= sectionMax.X && min.Y >= sectionMin.Y && max.Y <= sectionMax.Y && min.Z >= sectionMin.Z && max.Z <= sectionMax.Z;
+            return overlaps && !inside;
+        }
 
         /// <summary>
         /// Frees what the constructor allocated; safe from the finalizer and when called twice.

@@ -22,9 +22,14 @@ public class GeometryTests
         }
     }
 
+    static readonly Lazy<IList<string>> ExampleFiles = new Lazy<IList<string>>(() => RvtExtractor.Export(ExampleModel.Build(), TempFolder()));
+
+    /// <summary>A package the start wrote for the example model.</summary>
+    public static JObject ExamplePackage(string name) => JObject.Parse(File.ReadAllText(ExampleFiles.Value.Single(f => Path.GetFileName(f) == name)));
+
     public static IEnumerable<JToken> Nodes(JObject package) => package.SelectTokens("$..Children[*]");
     public static JToken Node(JObject package, string name) => Nodes(package).Single(n => (string)n["Name"] == name);
-    static string[] Meshes(JToken node) => node["Fragments"].Select(f => (string)f["Geometry"]).ToArray();
+    public static string[] Meshes(JToken node) => node["Fragments"].Select(f => (string)f["Geometry"]).ToArray();
 
     /// <summary>A document with a view and a symbol holding one box, and two instances of it.</summary>
     static (Document doc, View3D view, FamilyInstance first, FamilyInstance second) TwoInstances()
@@ -41,9 +46,7 @@ public class GeometryTests
     [Fact]
     public void StartWritesTheExampleViewPackage()
     {
-        string folder = TempFolder();
-        var files = RvtExtractor.Export(ExampleModel.Build(), folder);
-        var package = JObject.Parse(File.ReadAllText(files.Single(f => Path.GetFileName(f) == "3D View.json")));
+        var package = ExamplePackage("3D View.json");
 
         var tableA = Node(package, "Table A");
         var tableB = Node(package, "Table B");
