@@ -46,7 +46,20 @@ public static class ExampleModel
         table.Geometry.Add(Arc.Create(new XYZ(2, 1, 0), 12, 0, Math.PI, new XYZ(1, 0, 0), new XYZ(0, 1, 0)));
         foreach (var curve in table.Geometry)
             if (curve is Curve c) c.GraphicsStyleId = lineStyle.Id;
-        doc.Add(new FamilyInstance(table, Transform.CreateTranslation(new XYZ(5, 3, 0))) { Name = "Table A", Category = furniture });
+        var level = doc.Add(new Level { Name = "Level 1" });
+        var area = new Definition("Area", BuiltInParameterGroup.PG_DATA);
+        wall.AddParameter(new Parameter(area, 300.0, isReadOnly: true, unit: "m²"));
+        wall.AddParameter(new Parameter(new Definition("Base Level", BuiltInParameterGroup.PG_CONSTRAINTS), level.Id));
+        table.AddParameter(new Parameter(new Definition("Manufacturer", BuiltInParameterGroup.PG_IDENTITY_DATA), "Oak & Co"));
+        table.AddParameter(new Parameter(new Definition("Width", BuiltInParameterGroup.PG_GEOMETRY), 1.2, unit: "m"));
+        var mark = new InternalDefinition(BuiltInParameter.ALL_MODEL_MARK, "Mark", BuiltInParameterGroup.PG_IDENTITY_DATA);
+        var tableA = doc.Add(new FamilyInstance(table, Transform.CreateTranslation(new XYZ(5, 3, 0))) { Name = "Table A", Category = furniture });
+        tableA.AddParameter(new Parameter(mark, "T-1"));
+        tableA.AddParameter(new Parameter(new Definition("Seats", BuiltInParameterGroup.PG_DATA), 4));
+        // A nested family: the chair is a sub-component of Table A.
+        var chair = doc.Add(new FamilySymbol { Name = "Chair", FamilyName = "Chair Family", Category = furniture });
+        chair.Geometry.Add(Box(new XYZ(0, 0, 0), new XYZ(1, 1, 2), wood.Id));
+        doc.Add(new FamilyInstance(chair, Transform.CreateTranslation(new XYZ(6, 6, 0))) { Name = "Chair", Category = furniture, SuperComponent = tableA });
         var turned = Transform.CreateRotationZ(Math.PI / 2);
         turned.Origin = new XYZ(20, 3, 0);
         doc.Add(new FamilyInstance(table, turned) { Name = "Table B", Category = furniture });

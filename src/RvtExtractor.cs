@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using Autodesk.Revit.DB;
 using log4net;
 
@@ -12,15 +13,22 @@ namespace RVT2LMV
         private static readonly ILog Log = LogManager.GetLogger(typeof(RvtExtractor));
 
         /// <summary>
-        /// Writes one viewable package per 3D view that is not a template into the output folder,
-        /// and returns the paths of the files written. The first such view is the master view.
+        /// Writes the property database of the model and its linked models, and one viewable
+        /// package per 3D view that is not a template, into the output folder; returns the paths of
+        /// the files written. The first such view is the master view.
         /// </summary>
         public static IList<string> Export(Document doc, string outputFolder, string systemMaterialLibraryFolder = null)
         {
             var written = new List<string>();
             bool isMasterView = true;
+            using (var dbManager = new DbManager(doc, Path.Combine(outputFolder, "properties.json")))
             using (var collector = new FilteredElementCollector(doc))
             {
+                PropDbHospice.Instance().AddDbManager(doc, dbManager);
+                dbManager.Export();
+                Log.Info(dbManager.GetMetricsReport());
+                written.Add(dbManager.DBPath);
+
                 foreach (Element elem in collector.OfClass(typeof(View3D)))
                 {
                     View3D view = (View3D)elem;

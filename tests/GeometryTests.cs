@@ -24,8 +24,9 @@ public class GeometryTests
 
     static readonly Lazy<IList<string>> ExampleFiles = new Lazy<IList<string>>(() => RvtExtractor.Export(ExampleModel.Build(), TempFolder()));
 
-    /// <summary>A package the start wrote for the example model.</summary>
-    public static JObject ExamplePackage(string name) => JObject.Parse(File.ReadAllText(ExampleFiles.Value.Single(f => Path.GetFileName(f) == name)));
+    /// <summary>A file the start wrote for the example model.</summary>
+    public static string ExampleFile(string name) => ExampleFiles.Value.Single(f => Path.GetFileName(f) == name);
+    public static JObject ExamplePackage(string name) => JObject.Parse(File.ReadAllText(ExampleFile(name)));
 
     public static IEnumerable<JToken> Nodes(JObject package) => package.SelectTokens("$..Children[*]");
     public static JToken Node(JObject package, string name) => Nodes(package).Single(n => (string)n["Name"] == name);
