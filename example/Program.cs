@@ -25,7 +25,12 @@ public static class ExampleModel
         var hiddenLines = new Category(-2000064, "Hidden Lines") { LineColor = new Color(255, 0, 0) };
 
         var concrete = doc.Add(new Material { Name = "Concrete", Color = new Color(180, 180, 170) });
-        var wood = doc.Add(new Material { Name = "Wood", Color = new Color(150, 100, 50), Transparency = 10 });
+        var oak = new Autodesk.Revit.DB.Visual.Asset("Wood - Oak");
+        oak.Properties["generic_diffuse"] = new[] { 0.6, 0.4, 0.2, 1.0 };
+        var oakBitmap = new Autodesk.Revit.DB.Visual.Asset("Oak Bitmap");
+        oakBitmap.Properties["unifiedbitmap_Bitmap"] = "1/Mats/oak.jpg";
+        oak.ConnectedAssets["generic_diffuse"] = oakBitmap;
+        var wood = doc.Add(new Material { Name = "Wood", Color = new Color(150, 100, 50), Transparency = 10, AppearanceAsset = oak });
         var lineStyle = doc.Add(new GraphicsStyle { Name = "Hidden", GraphicsStyleCategory = hiddenLines });
 
         var view = doc.Add(new View3D { Name = "3D View" });
@@ -84,6 +89,7 @@ public static class ExampleModel
         var section = doc.Add(new View3D { Name = "Section View", Orientation = view.Orientation });
         section.AddParameter(new Parameter(phase, newConstruction.Id));
         section.SectionBox = new BoundingBoxXYZ { Min = new XYZ(6.5, -8, -1), Max = new XYZ(21, 18, 11) };
+        doc.Add(new View3D { Name = "Realistic View", Orientation = view.Orientation, DisplayStyle = DisplayStyle.Realistic });
         return doc;
     }
 }

@@ -13,17 +13,20 @@ namespace RVT2LMV
         private static readonly ILog Log = LogManager.GetLogger(typeof(RvtExtractor));
 
         /// <summary>
-        /// Writes the property database of the model and its linked models, and one viewable
-        /// package per 3D view that is not a template, into the output folder; returns the paths of
-        /// the files written. The first such view is the master view.
+        /// Opens the material library, over the system library folder when one is given. Writes
+        /// the property database of the model and its linked models, and one viewable package per
+        /// 3D view that is not a template, into the output folder; returns the paths of the files
+        /// written. The first such view is the master view.
         /// </summary>
         public static IList<string> Export(Document doc, string outputFolder, string systemMaterialLibraryFolder = null)
         {
             var written = new List<string>();
             bool isMasterView = true;
+            using (var libraryManager = new MaterialLibraryManager())
             using (var dbManager = new DbManager(doc, Path.Combine(outputFolder, "properties.json")))
             using (var collector = new FilteredElementCollector(doc))
             {
+                libraryManager.Initialize(systemMaterialLibraryFolder);
                 PropDbHospice.Instance().AddDbManager(doc, dbManager);
                 dbManager.Export();
                 Log.Info(dbManager.GetMetricsReport());

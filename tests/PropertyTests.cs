@@ -55,7 +55,7 @@ public class PropertyTests
         Assert.Equal(tableA, (long)db.Value(chair, "parent"));
         Assert.Equal(tableA, (long)db.Value(chair, "Host Family"));
         Assert.Equal(chair, (long)db.Value(tableA, "Sub Family"));
-        Assert.Equal(2, db.Values(tableA, "viewable_in").Length);
+        Assert.Equal(3, db.Values(tableA, "viewable_in").Length);
 
         long column = db.Entity("Linked Column");
         Assert.Matches("^[0-9a-f-]+-[0-9a-f]{8}/[0-9a-f-]+-[0-9a-f]{8}$", db.Ids[(int)column]);
