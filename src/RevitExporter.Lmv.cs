@@ -124,15 +124,17 @@ namespace RVT2LMV
         }
 
         /// <summary>
-        /// A symbol's geometry is written once and its later instances reuse it, unless the
-        /// element is cut. Sub-instances get child nodes with their composed transforms.
+        /// A symbol's geometry is written once and its later instances with the same materials
+        /// reuse it, unless the element is cut. Sub-instances get child nodes with their composed transforms.
         /// </summary>
         private unsafe void WriteInstance(InstanceTreeNode* node, InstanceGeometry geometry, Transform parentTransform)
         {
             Transform transform = geometry.Transform == null ? parentTransform : parentTransform.Multiply(geometry.Transform);
+            // Instances drawn with other materials (the view's overrides) do not share.
+            string symbolKey = geometry.SymbolUniqueId + ":" + string.Join(",", geometry.Geometry.Keys.Concat(geometry.CurvesList.Keys));
             bool isShared = !string.IsNullOrEmpty(geometry.SymbolUniqueId) && !m_isCurrentElementCut;
             SharedSymbolData symbolData;
-            if (isShared && m_symbols.TryGetValue(geometry.SymbolUniqueId, out symbolData))
+            if (isShared && m_symbols.TryGetValue(symbolKey, out symbolData))
             {
                 foreach (var materialData in symbolData.GeoData)
                     foreach (GeometryData data in materialData.Value)
@@ -140,7 +142,7 @@ namespace RVT2LMV
             }
             else
             {
-                symbolData = isShared ? new SharedSymbolData(geometry.SymbolUniqueId) : null;
+                symbolData = isShared ? new SharedSymbolData(symbolKey) : null;
                 foreach (var mesh in geometry.Geometry)
                 {
                     IList<Double3> vertices = mesh.Value.GetVertices();
@@ -159,7 +161,7 @@ namespace RVT2LMV
                     AddGeometry(node, name, vertices, m_matManager.defaultColorIndexFor3D, transform, null);
                 }
                 if (symbolData != null)
-                    m_symbols[geometry.SymbolUniqueId] = symbolData;
+                    m_symbols[symbolKey] = symbolData;
             }
 
             foreach (InstanceGeometry sub in geometry.SubInstances)

@@ -116,7 +116,7 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; } = "";
         public Document Document { get; internal set; }
         public Category Category { get; set; }
-        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+        public ElementId TypeId { get; internal set; } = ElementId.InvalidElementId;
         public List<GeometryObject> Geometry { get; } = new List<GeometryObject>();
         public ICollection<ElementId> CuttingSolids { get; } = new List<ElementId>();
         public ICollection<ElementId> CuttingVoidInstances { get; } = new List<ElementId>();
@@ -441,7 +441,6 @@ namespace Autodesk.Revit.DB
     public class ViewSet : IEnumerable<View>
     {
         private readonly List<View> m_views = new List<View>();
-        public int Size => m_views.Count;
         public bool Insert(View view)
         {
             if (m_views.Contains(view)) return false;

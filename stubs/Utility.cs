@@ -26,7 +26,7 @@ namespace Autodesk.ExtractorUtility
 
     public static class Config
     {
-        public static int ThresholdFor10000ElementsInSeconds { get; set; } = 30;
+        public static int ThresholdFor10000ElementsInSeconds { get; } = 30;
     }
 
     public static class ExceptionReporter

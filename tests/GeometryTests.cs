@@ -83,6 +83,24 @@ public class GeometryTests
     }
 
     [Fact]
+    public void AnElementsOverridesMergeOverItsCategorysAndItsMaterial()
+    {
+        var (doc, view, first, second) = TwoInstances();
+        var category = new Category(-2000080, "Furniture");
+        first.Category = second.Category = category;
+        var material = doc.Add(new Material { Name = "Paint", Color = new Color(10, 20, 30), Transparency = 20 });
+        first.Symbol.Geometry[0] = ExampleModel.Box(new XYZ(0, 0, 0), new XYZ(1, 1, 1), material.Id);
+        view.SetCategoryOverrides(category.Id, new OverrideGraphicSettings().SetSurfaceTransparency(50));
+        view.SetElementOverrides(second.Id, new OverrideGraphicSettings().SetProjectionLineColor(new Color(255, 0, 0)));
+
+        var package = Export(doc, view);
+        float[] Color(string name) => package["Materials"][(int)Node(package, name)["Fragments"][0]["Material"]]["Color"].ToObject<float[]>();
+        Assert.Equal(new[] { 10 / 255f, 20 / 255f, 30 / 255f, 0.5f }, Color("First"));
+        Assert.Equal(new[] { 1f, 0f, 0f, 0.5f }, Color("Second"));
+        Assert.NotEqual(Meshes(Node(package, "First")), Meshes(Node(package, "Second")));
+    }
+
+    [Fact]
     public void SymbolGeometryIsSharedOnlyByUncutElements()
     {
         var (doc, view, first, second) = TwoInstances();
