@@ -51,6 +51,7 @@ namespace RVT2LMV
                 m_materialKeys[key] = m_currentIndex;
             }
         }
+
         /// <summary>
         /// The asset property holding a bitmap's texture path.
         /// </summary>

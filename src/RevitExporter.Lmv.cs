@@ -76,8 +76,7 @@ namespace RVT2LMV
             {
                 Document linkedDoc = node.GetDocument();
                 m_linkedDocs.Push(linkedDoc);
-                var parent = (InstanceTreeNode*)*(long*)NativeHelpers.GetStackTop(m_nodeStacks);
-                NativeHelpers.PushStack(m_nodeStacks, InstanceTreeNode.AddChild(m_package, parent, linkedDoc.PathName, ToMatrix(node.GetTransform())));
+                NativeHelpers.PushStack(m_nodeStacks, InstanceTreeNode.AddChild(m_package, StackTopNode(), linkedDoc.PathName, ToMatrix(node.GetTransform())));
                 Log.DebugFormat("RVT2LMV::RevitExporter::OnLinkBegin of document {0}", linkedDoc.PathName);
             }
             GC.KeepAlive(this);
@@ -112,8 +111,7 @@ namespace RVT2LMV
         /// </summary>
         private unsafe void WriteInstanceGeometryIntoLMV(Element elem, InstanceGeometry geometry)
         {
-            var parent = (InstanceTreeNode*)*(long*)NativeHelpers.GetStackTop(m_nodeStacks);
-            InstanceTreeNode* node = InstanceTreeNode.AddChild(m_package, parent, elem.Name, ToMatrix(geometry.Transform));
+            InstanceTreeNode* node = InstanceTreeNode.AddChild(m_package, StackTopNode(), elem.Name, ToMatrix(geometry.Transform));
             LinkGNodeToPropertyDb(elem, node);
 
             Transform linkTransform = Transform.Identity;
@@ -121,6 +119,14 @@ namespace RVT2LMV
                 linkTransform = linkTransform.Multiply(link.GetTotalTransform());
             WriteInstance(node, geometry, linkTransform);
             GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// The tree node on top of the node stack.
+        /// </summary>
+        private unsafe InstanceTreeNode* StackTopNode()
+        {
+            return (InstanceTreeNode*)*(long*)NativeHelpers.GetStackTop(m_nodeStacks);
         }
 
         /// <summary>
@@ -195,11 +201,11 @@ namespace RVT2LMV
         private unsafe void AddFragment(InstanceTreeNode* node, GeometryData data, int material, Transform transform)
         {
             Float3 boxMin = data.BoundingBox.Key, boxMax = data.BoundingBox.Value;
-            var corners = Corners(new XYZ(boxMin.Get(0), boxMin.Get(1), boxMin.Get(2)), new XYZ(boxMax.Get(0), boxMax.Get(1), boxMax.Get(2)), transform);
+            var bounds = Bounds(new XYZ(boxMin.Get(0), boxMin.Get(1), boxMin.Get(2)), new XYZ(boxMax.Get(0), boxMax.Get(1), boxMax.Get(2)), transform);
             var min = new Float3();
             var max = new Float3();
-            min.Set((float)corners.Min(c => c.X), (float)corners.Min(c => c.Y), (float)corners.Min(c => c.Z));
-            max.Set((float)corners.Max(c => c.X), (float)corners.Max(c => c.Y), (float)corners.Max(c => c.Z));
+            min.Set((float)bounds.min.X, (float)bounds.min.Y, (float)bounds.min.Z);
+            max.Set((float)bounds.max.X, (float)bounds.max.Y, (float)bounds.max.Z);
             InstanceTreeNode.AddFragment(node, data.Name, material, ToMatrix(transform), min, max);
 
             if (!m_isSceneBboxInitialized)
@@ -219,12 +225,14 @@ namespace RVT2LMV
         }
 
         /// <summary>
-        /// The eight corners of a box, moved by the transform.
+        /// The axis-aligned box around a box's eight corners moved by the transform.
         /// </summary>
-        private static List<XYZ> Corners(XYZ min, XYZ max, Transform transform)
+        private static (XYZ min, XYZ max) Bounds(XYZ min, XYZ max, Transform transform)
         {
-            return Enumerable.Range(0, 8).Select(i => transform.OfPoint(new XYZ(
+            var corners = Enumerable.Range(0, 8).Select(i => transform.OfPoint(new XYZ(
                 (i & 1) == 0 ? min.X : max.X, (i & 2) == 0 ? min.Y : max.Y, (i & 4) == 0 ? min.Z : max.Z))).ToList();
+            return (new XYZ(corners.Min(c => c.X), corners.Min(c => c.Y), corners.Min(c => c.Z)),
+                new XYZ(corners.Max(c => c.X), corners.Max(c => c.Y), corners.Max(c => c.Z)));
         }
 
         /// <summary>
@@ -233,9 +241,7 @@ namespace RVT2LMV
         /// </summary>
         private bool IsBoundingBoxIntersectWithSectionBox(BoundingBoxXYZ bbox)
         {
-            var corners = Corners(bbox.Min, bbox.Max, m_sectionBox.Transform.Inverse.Multiply(bbox.Transform));
-            var min = new XYZ(corners.Min(c => c.X), corners.Min(c => c.Y), corners.Min(c => c.Z));
-            var max = new XYZ(corners.Max(c => c.X), corners.Max(c => c.Y), corners.Max(c => c.Z));
+            var (min, max) = Bounds(bbox.Min, bbox.Max, m_sectionBox.Transform.Inverse.Multiply(bbox.Transform));
             XYZ sectionMin = m_sectionBox.Min, sectionMax = m_sectionBox.Max;
             bool overlaps = min.X <= sectionMax.X && max.X >= sectionMin.X && min.Y <= sectionMax.Y && max.Y >= sectionMin.Y && min.Z <= sectionMax.Z && max.Z >= sectionMin.Z;
             bool inside = min.X >= sectionMin.X && max.X <= sectionMax.X && min.Y >= sectionMin.Y && max.Y <= sectionMax.Y && min.Z >= sectionMin.Z && max.Z <= sectionMax.Z;
