@@ -363,8 +363,8 @@ namespace Autodesk.Revit.DB
             {
                 if (m_context.IsCanceled())
                     return;
-                // Types, rooms and spaces have no render geometry of their own.
-                if (element is ElementType || element is SpatialElement || (element.Geometry.Count == 0 && !(element is RevitLinkInstance)))
+                // Types, rooms, spaces and unloaded links have no render geometry of their own.
+                if (element is ElementType || element is SpatialElement || (element.Geometry.Count == 0 && (element as RevitLinkInstance)?.GetLinkDocument() == null))
                     continue;
                 if (m_context.OnElementBegin(element.Id) == RenderNodeAction.Proceed)
                 {

@@ -67,6 +67,23 @@ public class PropertyTests
     }
 
     [Fact]
+    public void AnUnloadedLinkLeavesTheElementsAfterItInPlaceAndViewable()
+    {
+        var doc = new Document("model.rvt");
+        var view = doc.Add(new View3D { Name = "View" });
+        doc.Add(new RevitLinkInstance(null, Transform.CreateTranslation(new XYZ(50, 50, 0))) { Name = "Unloaded" });
+        doc.Add(new Element { Name = "Door" }).Geometry.Add(ExampleModel.Box(new XYZ(0, 0, 0), new XYZ(1, 1, 2), ElementId.InvalidElementId));
+
+        var files = RvtExtractor.Export(doc, TempFolder());
+        var db = new Db(files[0]);
+        var door = Node(JObject.Parse(File.ReadAllText(files[1])), "Door");
+        Assert.Equal(db.Entity("Door"), (long)door["DbId"]);
+        Assert.Equal(0.0, (double)door["Fragments"][0]["Transform"][9]);
+        Assert.Single(db.Values(db.Entity("Door"), "viewable_in"));
+        db.Entity("Unloaded");
+    }
+
+    [Fact]
     public void MetricsReportCountsWhatWasWritten()
     {
         var doc = ExampleModel.Build();
