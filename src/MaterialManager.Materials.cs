@@ -32,7 +32,7 @@ namespace RVT2LMV
         void AddSimpleMaterial(Document doc, ElementId elemId, ElementId materialId, MaterialNode node)
         {
             var settings = new ColorSettings(node.Color, (byte)Math.Round(node.Transparency * 100));
-            ColorSettings overrides = m_vgOverridesManager?.GetColorSettings(elemId);
+            ColorSettings overrides = m_vgOverridesManager?.GetColorSettings(doc, elemId);
             if (!(overrides is null))
                 settings.Merge(overrides);
             Color color = settings.GetColor();

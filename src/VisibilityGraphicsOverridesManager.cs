@@ -51,11 +51,12 @@ namespace RVT2LMV
         }
 
         /// <summary>
-        /// The element's overrides, or null when the view gives it none.
+        /// The overrides of the element of the given document, or null when the view gives it none;
+        /// the view's overrides apply only to elements of the view's own document.
         /// </summary>
-        public ColorSettings GetColorSettings(ElementId elemId)
+        public ColorSettings GetColorSettings(Document doc, ElementId elemId)
         {
-            return m_elementSettings != null && m_elementSettings.TryGetValue(elemId, out ColorSettings settings) ? settings : null;
+            return doc == m_doc && m_elementSettings != null && m_elementSettings.TryGetValue(elemId, out ColorSettings settings) ? settings : null;
         }
 
         public void Dispose()

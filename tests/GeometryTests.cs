@@ -101,6 +101,26 @@ public class GeometryTests
     }
 
     [Fact]
+    public void ALinkedElementTakesNoOverrideOfTheHostElementWithItsId()
+    {
+        var doc = new Document("model.rvt");
+        var host = doc.Add(new Element { Name = "Host" });
+        host.Geometry.Add(ExampleModel.Box(new XYZ(0, 0, 0), new XYZ(1, 1, 1), ElementId.InvalidElementId));
+        var view = doc.Add(new View3D { Name = "View" });
+        view.SetElementOverrides(host.Id, new OverrideGraphicSettings().SetProjectionLineColor(new Color(0, 0, 255)));
+        var linked = new Document("linked.rvt", true);
+        var column = linked.Add(new Element { Name = "Linked Column" });
+        column.Geometry.Add(ExampleModel.Box(new XYZ(0, 0, 0), new XYZ(1, 1, 1), linked.Add(new Material { Name = "Paint", Color = new Color(10, 20, 30) }).Id));
+        doc.Add(new RevitLinkInstance(linked, Transform.Identity) { Name = "Link" });
+
+        var package = Export(doc, view);
+        float[] Color(string name) => package["Materials"][(int)Node(package, name)["Fragments"][0]["Material"]]["Color"].ToObject<float[]>();
+        Assert.Equal(host.Id, column.Id);
+        Assert.Equal(new[] { 0f, 0f, 1f, 1f }, Color("Host"));
+        Assert.Equal(new[] { 10 / 255f, 20 / 255f, 30 / 255f, 1f }, Color("Linked Column"));
+    }
+
+    [Fact]
     public void SymbolGeometryIsSharedOnlyByUncutElements()
     {
         var (doc, view, first, second) = TwoInstances();
