@@ -1,8 +1,11 @@
 // The host's part: builds a small model with the stand-in host API, calls the add-in's start
-// with the output folder given on the command line, and prints what was written.
+// with the output folder given on the command line, and prints what was written and the start's log.
 using System;
 using System.IO;
 using Autodesk.Revit.DB;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Layout;
 using RVT2LMV;
 
 public static class ExampleModel
@@ -98,6 +101,10 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        // The start reports through log4net: Info and above go to the console.
+        var console = new ConsoleAppender { Layout = new PatternLayout("%level %logger: %message%newline"), Threshold = log4net.Core.Level.Info };
+        console.ActivateOptions();
+        BasicConfigurator.Configure(console);
         string output = args.Length > 0 ? args[0] : "out";
         foreach (string file in RvtExtractor.Export(ExampleModel.Build(), output, args.Length > 1 ? args[1] : null))
             Console.WriteLine("wrote {0} ({1} bytes)", file, new FileInfo(file).Length);

@@ -20,6 +20,14 @@ namespace RVT2LMV
         }
 
         /// <summary>
+        /// The document has no manager afterwards.
+        /// </summary>
+        public void RemoveDbManager(Autodesk.Revit.DB.Document doc)
+        {
+            m_dbHospice.Remove(doc);
+        }
+
+        /// <summary>
         /// Returns null when no manager was registered for the document.
         /// </summary>
         public DbManager GetDbManager(Autodesk.Revit.DB.Document doc)

@@ -28,23 +28,30 @@ namespace RVT2LMV
             {
                 libraryManager.Initialize(systemMaterialLibraryFolder);
                 PropDbHospice.Instance().AddDbManager(doc, dbManager);
-                dbManager.Export();
-                Log.Info(dbManager.GetMetricsReport());
-                written.Add(dbManager.DBPath);
-
-                foreach (Element elem in collector.OfClass(typeof(View3D)))
+                try
                 {
-                    View3D view = (View3D)elem;
-                    if (view.IsTemplate)
-                        continue;
-                    using (var exporter = new RevitExporter(doc, view, outputFolder, isMasterView))
+                    dbManager.Export();
+                    Log.Info(dbManager.GetMetricsReport());
+                    written.Add(dbManager.DBPath);
+
+                    foreach (Element elem in collector.OfClass(typeof(View3D)))
                     {
-                        new CustomExporter(doc, exporter).Export(view);
-                        foreach (var message in exporter.Messages)
-                            Log.Warn(message);
-                        written.Add(exporter.PackagePath);
+                        View3D view = (View3D)elem;
+                        if (view.IsTemplate)
+                            continue;
+                        using (var exporter = new RevitExporter(doc, view, outputFolder, isMasterView))
+                        {
+                            new CustomExporter(doc, exporter).Export(view);
+                            foreach (var message in exporter.Messages)
+                                Log.Warn(message);
+                            written.Add(exporter.PackagePath);
+                        }
+                        isMasterView = false;
                     }
-                    isMasterView = false;
+                }
+                finally
+                {
+                    PropDbHospice.Instance().RemoveDbManager(doc);
                 }
             }
             return written;

@@ -86,16 +86,30 @@ public class PropertyTests
     [Fact]
     public void MetricsReportCountsWhatWasWritten()
     {
-        var doc = ExampleModel.Build();
-        var files = RvtExtractor.Export(doc, TempFolder());
-        var db = new Db(files[0]);
-        string report = PropDbHospice.Instance().GetDbManager(doc).GetMetricsReport();
+        string path = Path.Combine(TempFolder(), "properties.json"), report;
+        using (var manager = new DbManager(ExampleModel.Build(), path))
+        {
+            manager.Export();
+            report = manager.GetMetricsReport();
+        }
+        var db = new Db(path);
 
         var types = db.Rows.Where(r => r.name == "flags").Select(r => r.entity).Distinct().Count();
         var parameters = db.Rows.Count(r => !r.category.StartsWith("__") && r.category != "Other" && r.category != "Relationships");
         var relationships = db.Rows.Count(r => r.name == "parent" || r.name == "Sub Family");
         var counts = Regex.Matches(report, @"\d+").Cast<Match>().Take(5).Select(m => int.Parse(m.Value)).ToArray();
         Assert.Equal(new[] { 2, types, db.Ids.Count - 2 - types, parameters, relationships }, counts);
+    }
+
+    [Fact]
+    public void TheStartExportsTheSameOpenModelAgain()
+    {
+        var doc = ExampleModel.Build();
+        var first = RvtExtractor.Export(doc, TempFolder());
+        Assert.Null(PropDbHospice.Instance().GetDbManager(doc));
+        var second = RvtExtractor.Export(doc, TempFolder());
+        Assert.Equal(first.Select(Path.GetFileName), second.Select(Path.GetFileName));
+        Assert.Equal(first.Select(File.ReadAllText), second.Select(File.ReadAllText));
     }
 
     [Fact]
