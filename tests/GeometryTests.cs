@@ -31,6 +31,8 @@ public class GeometryTests
     public static IEnumerable<JToken> Nodes(JObject package) => package.SelectTokens("$..Children[*]");
     public static JToken Node(JObject package, string name) => Nodes(package).Single(n => (string)n["Name"] == name);
     public static string[] Meshes(JToken node) => node["Fragments"].Select(f => (string)f["Geometry"]).ToArray();
+    static float[] Color(JObject package, JToken fragment) => package["Materials"][(int)fragment["Material"]]["Color"].ToObject<float[]>();
+    static float[] Color(JObject package, string name) => Color(package, Node(package, name)["Fragments"][0]);
 
     /// <summary>A document with a view and a symbol holding one box, and two instances of it.</summary>
     static (Document doc, View3D view, FamilyInstance first, FamilyInstance second) TwoInstances()
@@ -61,10 +63,9 @@ public class GeometryTests
         Assert.Equal(2, polylines[0].Count());
         Assert.InRange(polylines[1].Count(), 11, 12);
 
-        var materials = package["Materials"];
-        Assert.Equal(new[] { 180 / 255f, 180 / 255f, 170 / 255f, 1f }, materials[(int)Node(package, "Basic Wall")["Fragments"][0]["Material"]]["Color"].ToObject<float[]>());
-        Assert.Equal(new[] { 0f, 0f, 1f, 0.5f }, materials[(int)tableA["Fragments"][0]["Material"]]["Color"].ToObject<float[]>());
-        Assert.Equal(new[] { 1f, 0f, 0f, 1f }, materials[(int)tableA["Fragments"][1]["Material"]]["Color"].ToObject<float[]>());
+        Assert.Equal(new[] { 180 / 255f, 180 / 255f, 170 / 255f, 1f }, Color(package, "Basic Wall"));
+        Assert.Equal(new[] { 0f, 0f, 1f, 0.5f }, Color(package, tableA["Fragments"][0]));
+        Assert.Equal(new[] { 1f, 0f, 0f, 1f }, Color(package, tableA["Fragments"][1]));
 
         Assert.Equal(new[] { -20f, -20f, 15f }, package["Camera"]["Position"].ToObject<float[]>());
         Assert.True((bool)package["Camera"]["IsPerspective"]);
@@ -94,9 +95,8 @@ public class GeometryTests
         view.SetElementOverrides(second.Id, new OverrideGraphicSettings().SetProjectionLineColor(new Color(255, 0, 0)));
 
         var package = Export(doc, view);
-        float[] Color(string name) => package["Materials"][(int)Node(package, name)["Fragments"][0]["Material"]]["Color"].ToObject<float[]>();
-        Assert.Equal(new[] { 10 / 255f, 20 / 255f, 30 / 255f, 0.5f }, Color("First"));
-        Assert.Equal(new[] { 1f, 0f, 0f, 0.5f }, Color("Second"));
+        Assert.Equal(new[] { 10 / 255f, 20 / 255f, 30 / 255f, 0.5f }, Color(package, "First"));
+        Assert.Equal(new[] { 1f, 0f, 0f, 0.5f }, Color(package, "Second"));
         Assert.NotEqual(Meshes(Node(package, "First")), Meshes(Node(package, "Second")));
     }
 
@@ -114,10 +114,9 @@ public class GeometryTests
         doc.Add(new RevitLinkInstance(linked, Transform.Identity) { Name = "Link" });
 
         var package = Export(doc, view);
-        float[] Color(string name) => package["Materials"][(int)Node(package, name)["Fragments"][0]["Material"]]["Color"].ToObject<float[]>();
         Assert.Equal(host.Id, column.Id);
-        Assert.Equal(new[] { 0f, 0f, 1f, 1f }, Color("Host"));
-        Assert.Equal(new[] { 10 / 255f, 20 / 255f, 30 / 255f, 1f }, Color("Linked Column"));
+        Assert.Equal(new[] { 0f, 0f, 1f, 1f }, Color(package, "Host"));
+        Assert.Equal(new[] { 10 / 255f, 20 / 255f, 30 / 255f, 1f }, Color(package, "Linked Column"));
     }
 
     [Fact]
