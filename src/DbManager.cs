@@ -192,6 +192,18 @@ namespace RVT2LMV
                 m_elementFlagMap = null;
             }
 
+            if (m_typeFilePair != null)
+            {
+                StdExtensions.clear(m_typeFilePair);
+                var typeFilePair = m_typeFilePair;
+                if (typeFilePair != null)
+                {
+                    StdExtensions.map.clear(typeFilePair, typeFilePair);
+                    UnsafeBuffer.@delete((byte*)typeFilePair, 16);
+                }
+                m_typeFilePair = null;
+            }
+
             GC.KeepAlive(this);
         }
 
@@ -224,13 +236,14 @@ namespace RVT2LMV
         }
 
         /// <summary>
-        /// Skips elements already stored under their UniqueId. In a non-linked document, nested
+        /// Skips elements already stored under their UniqueId, or under a link instance their
+        /// combined id. In a non-linked document, nested
         /// family children go through their parent so the parent entity exists first. Otherwise 0
         /// is passed as the parent entity.
         /// </summary>
         private void AddElementToDB(Document doc, Element elem, bool isLinkPrototypeDocument)
         {
-            if (IsPropertiesAlreadyAdded(elem.UniqueId))
+            if (IsPropertiesAlreadyAdded(elem))
                 return;
 
             if(m_childParentMap.ContainsKey(elem.Id) && doc.IsLinked == false)

@@ -167,7 +167,7 @@ namespace RVT2LMV
             if (spatial != null && view != null)
             {
 
-                SpatialElementGeometryCalculator spatialElementGeometryCalculator = new SpatialElementGeometryCalculator(spatial.Document);
+                using SpatialElementGeometryCalculator spatialElementGeometryCalculator = new SpatialElementGeometryCalculator(spatial.Document);
 
                 if (SpatialElementGeometryCalculator.CanCalculateGeometry(spatial))
                 {
@@ -238,7 +238,7 @@ namespace RVT2LMV
                 m_subGeometries?.Clear();
                 (m_subGeometries as IDisposable)?.Dispose();
                 (m_SpatialMesh as IDisposable)?.Dispose();
-                Parent?.Dispose();
+                Parent = null;
             }
         }
 

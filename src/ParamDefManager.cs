@@ -39,7 +39,9 @@ namespace RVT2LMV
         /// </summary>
         public virtual void Clear()
         {
-            // Drops all four caches. Each one is rebuilt empty on its next lookup.
+            // Disposes the cached proxies, then drops all four caches. Each one is rebuilt empty on
+            // its next lookup.
+            ReleaseUnmanagedResources();
             Clear(ref _cache);
             Clear(ref _cacheEnglishName);
             Clear(ref _cacheLocalizedName);

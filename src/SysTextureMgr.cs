@@ -137,7 +137,7 @@ namespace RVT2LMV
             _rvtDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
             
             string pathKey = getTextureLibraryRegistryPath() + "\\1";
-            RegistryKey materialKey = Registry.LocalMachine.OpenSubKey(pathKey);
+            using RegistryKey materialKey = Registry.LocalMachine.OpenSubKey(pathKey);
             if (null != materialKey)
             {
                 string libPathKey = getMaterialLibraryRegistryKey();

@@ -86,7 +86,7 @@ namespace RVT2LMV
         {
             if (null == (object)cs1 || null == (object)cs2)
             {
-                return false;
+                return null == (object)cs1 && null == (object)cs2;
             }
 
             if (cs1.Equals(cs2))

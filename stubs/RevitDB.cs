@@ -225,9 +225,10 @@ namespace Autodesk.Revit.DB
 
     public class SpatialElement : Element { }
 
-    public class SpatialElementGeometryCalculator
+    public class SpatialElementGeometryCalculator : IDisposable
     {
         public SpatialElementGeometryCalculator(Document document) { }
+        public void Dispose() { }
         /// <summary>A room or space is bounded when its geometry holds a solid with faces.</summary>
         public static bool CanCalculateGeometry(SpatialElement spatial) => spatial.Geometry.OfType<Solid>().Any(s => s.Faces.Count > 0);
     }

@@ -39,6 +39,8 @@ public class ParamAndMeshTests
     {
         Assert.False(ColorSettings.ReadFromOverrideGraphicSettings(new OverrideGraphicSettings(), out var none));
         Assert.Null(none);
+        Assert.True(none == null);
+        Assert.False(none != null);
         Assert.True(ColorSettings.ReadFromOverrideGraphicSettings(new OverrideGraphicSettings().SetSurfaceTransparency(40), out var clear));
         Assert.Equal("40", clear.ToString());
         Assert.True(ColorSettings.ReadFromOverrideGraphicSettings(new OverrideGraphicSettings().SetProjectionLineColor(new Color(255, 0, 0)), out var red));
@@ -102,5 +104,19 @@ public class ParamAndMeshTests
         Assert.Equal(new[] { 0, 1, 2, 1, 3, 2, 4, 5, 6, 5, 7, 6 }, Flat(mesh.GetFacets()));
         Assert.Equal(8, mesh.GetNormals().Count);
         Assert.Equal(8, mesh.GetUvs().Count);
+    }
+
+    [Fact]
+    public void DisposingASubInstanceLeavesItsParentWhole()
+    {
+        var parent = new InstanceGeometry(1000);
+        parent.AppendMesh(0, Triangle(0, DistributionOfNormals.OnePerFace, 1));
+        var child = new InstanceGeometry(0);
+        parent.AddSubInstance(child);
+
+        child.Dispose();
+        Assert.Equal(1000, parent.ElementId);
+        Assert.True(parent.IsValid());
+        Assert.Single(parent.SubInstances);
     }
 }

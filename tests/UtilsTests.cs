@@ -18,9 +18,10 @@ public class UtilsTests
     static readonly REUtils Utils = REUtils.Instance();
 
     [Fact]
-    public void IsGuidMatchesUniqueIdShapes()
+    public void IsGuidMatchesOnlyAWholeGuid()
     {
-        Assert.True(Utils.IsGuid("60f91daf-3dd7-4283-a86d-24137b73f3da-0001fd0b"));
+        Assert.True(Utils.IsGuid("60f91daf-3dd7-4283-a86d-24137b73f3da"));
+        Assert.False(Utils.IsGuid("60f91daf-3dd7-4283-a86d-24137b73f3da-0001fd0b"));
         Assert.False(Utils.IsGuid("60f91daf-3dd7-4283-a86d"));
     }
 

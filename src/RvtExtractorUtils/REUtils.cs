@@ -155,7 +155,7 @@ namespace RVT2LMV.RvtExtractorUtils
 
 		private REUtils()
 		{
-			string pattern = "[0-9a-zA-Z]{8}-[0-9a-zA-Z]{4}-[0-9a-zA-Z]{4}-[0-9a-zA-Z]{4}-[0-9a-zA-Z]{12}";
+			string pattern = "^[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}$";
 			m_guidReg = new Regex(pattern);
 		}
 	}
