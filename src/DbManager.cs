@@ -237,9 +237,8 @@ namespace RVT2LMV
 
         /// <summary>
         /// Skips elements already stored under their UniqueId, or under a link instance their
-        /// combined id. In a non-linked document, nested
-        /// family children go through their parent so the parent entity exists first. Otherwise 0
-        /// is passed as the parent entity.
+        /// combined id. In a non-linked document, nested family children go through their parent so
+        /// the parent entity exists first. Otherwise 0 is passed as the parent entity.
         /// </summary>
         private void AddElementToDB(Document doc, Element elem, bool isLinkPrototypeDocument)
         {
