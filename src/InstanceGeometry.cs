@@ -219,9 +219,9 @@ namespace RVT2LMV
             GC.SuppressFinalize(this);
         }
 
-        virtual protected void Dispose(Boolean A_0)
+        virtual protected void Dispose(Boolean disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 if (m_geometry != null)
                 {

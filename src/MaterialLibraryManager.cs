@@ -29,9 +29,9 @@ namespace RVT2LMV
             GC.SuppressFinalize(this);
         }
 
-        virtual protected void Dispose(Boolean A_0)
+        virtual protected void Dispose(Boolean disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Finish();
                 if (m_overrideConfigFolder != null && Directory.Exists(m_overrideConfigFolder))

@@ -134,9 +134,9 @@ namespace RVT2LMV
             GC.SuppressFinalize(this);
         }
 
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 this.ReleaseResources();
             }

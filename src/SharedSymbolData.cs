@@ -35,9 +35,9 @@ namespace RVT2LMV
             GC.SuppressFinalize(this);
         }
 
-        virtual protected void Dispose(bool A_0)
+        virtual protected void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 if (m_geoData != null)
                 {
