@@ -37,7 +37,7 @@ public static class ExampleModel
         var lineStyle = doc.Add(new GraphicsStyle { Name = "Hidden", GraphicsStyleCategory = hiddenLines });
 
         var view = doc.Add(new View3D { Name = "3D View" });
-        view.Camera = new CameraInfo { IsPespective = true, TargetDistance = 30, HorizontalExtent = 40, VerticalExtent = 20 };
+        view.Camera = new CameraInfo { IsPerspective = true, TargetDistance = 30, HorizontalExtent = 40, VerticalExtent = 20 };
         view.Orientation = new ViewOrientation3D(new XYZ(-20, -20, 15), new XYZ(0, 0, 1), new XYZ(1, 1, -0.5).Normalize());
         view.SetCategoryOverrides(furniture.Id, new OverrideGraphicSettings().SetProjectionLineColor(new Color(0, 0, 255)).SetSurfaceTransparency(50));
 

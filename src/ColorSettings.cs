@@ -38,10 +38,10 @@ namespace RVT2LMV
                 this.m_color = otherColorSettings.m_color;
             }
 
-            byte tranparency = otherColorSettings.m_transparency;
-            if (tranparency != 0)
+            byte transparency = otherColorSettings.m_transparency;
+            if (transparency != 0)
             {
-                this.m_transparency = tranparency;
+                this.m_transparency = transparency;
             }
         }
 

@@ -102,17 +102,17 @@ namespace RVT2LMV
             get { return m_SpatialMesh; }
         }
 
-        public void AppendMesh(int materailIndx, PolymeshTopology node)
+        public void AppendMesh(int materialIndex, PolymeshTopology node)
         {
-            if (m_geometry.ContainsKey((uint)materailIndx))
+            if (m_geometry.ContainsKey((uint)materialIndex))
             {
-                m_geometry[(uint)materailIndx].AppendMesh(node);
+                m_geometry[(uint)materialIndex].AppendMesh(node);
             }
             else
             {
                 TriMesh tmpMesh = new TriMesh();
                 tmpMesh.AppendMesh(node);
-                m_geometry.Add((uint)materailIndx, tmpMesh);
+                m_geometry.Add((uint)materialIndex, tmpMesh);
             }
         }
 

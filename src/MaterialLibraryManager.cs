@@ -48,20 +48,20 @@ namespace RVT2LMV
             if (!string.IsNullOrEmpty(systemLibraryFolderPath) && Directory.Exists(systemLibraryFolderPath))
             {
                 Log.InfoFormat("Override material library path: {0}", systemLibraryFolderPath);
-                string tmpConiguFolderPath = Path.Combine(Path.GetTempPath(), "revit_extractor_protein_override");
-                if (Directory.Exists(tmpConiguFolderPath))
+                string tmpConfigFolderPath = Path.Combine(Path.GetTempPath(), "revit_extractor_protein_override");
+                if (Directory.Exists(tmpConfigFolderPath))
                 {
-                    Directory.Delete(tmpConiguFolderPath, true);
+                    Directory.Delete(tmpConfigFolderPath, true);
                 }
-                Directory.CreateDirectory(tmpConiguFolderPath);
-                m_overrideConfigFolder = tmpConiguFolderPath;
+                Directory.CreateDirectory(tmpConfigFolderPath);
+                m_overrideConfigFolder = tmpConfigFolderPath;
                 
                 // Create files 1 to 3
                 string content = string.Format(@"TexturePath = {0}", Path.Combine(systemLibraryFolderPath, "assetlibrary_base.fbm"));
                 for (int ii = 1; ii < 4; ++ii)
                 {
                     string ppathStr = string.Format(@"{0}", ii);
-                    ppathStr = Path.Combine(tmpConiguFolderPath, ppathStr);
+                    ppathStr = Path.Combine(tmpConfigFolderPath, ppathStr);
                     StreamWriter sw = new System.IO.StreamWriter(ppathStr);
                     sw.Write(content);
                     sw.Close();
@@ -70,13 +70,13 @@ namespace RVT2LMV
                 // Create <app-id>
                 content = string.Format(@"LibraryPaths = {0}", Path.Combine(systemLibraryFolderPath, "assetlibrary_base.adsklib"));
                 string pathStr = string.Format(@"{0}", 2023u);
-                pathStr = Path.Combine(tmpConiguFolderPath, pathStr);
+                pathStr = Path.Combine(tmpConfigFolderPath, pathStr);
                 StreamWriter sw1 = new System.IO.StreamWriter(pathStr);
                 sw1.Write(content);
                 sw1.Close();
-                Log.InfoFormat("Prepared configuration files for override material library path in folder: {0}", tmpConiguFolderPath);
+                Log.InfoFormat("Prepared configuration files for override material library path in folder: {0}", tmpConfigFolderPath);
 
-                return tmpConiguFolderPath;
+                return tmpConfigFolderPath;
             }
             Log.InfoFormat("Empty or non-exist override material library path: {0}", systemLibraryFolderPath);
             return null;

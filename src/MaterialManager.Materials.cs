@@ -109,7 +109,7 @@ namespace RVT2LMV
         {
             string file = null;
             SysTextureMgr textures = SysTextureMgr.Instance();
-            if (textures.IsSystemTextureFile(path, MaterialLibraryManager.LibraryVersion, ref file) || textures.FileExistsAtAddtionalPath(path, ref file))
+            if (textures.IsSystemTextureFile(path, MaterialLibraryManager.LibraryVersion, ref file) || textures.FileExistsAtAdditionalPath(path, ref file))
                 return file;
             return path;
         }

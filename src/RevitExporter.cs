@@ -271,7 +271,7 @@ namespace RVT2LMV
 				m_camera = new CameraInformation();
 
 			CameraInfo node_info = node.GetCameraInfo();
-			Boolean isPerspective = node_info.IsPespective;
+			Boolean isPerspective = node_info.IsPerspective;
 
 			ViewOrientation3D view_orientation3D = m_view.GetOrientation();
 

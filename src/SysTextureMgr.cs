@@ -83,7 +83,7 @@ namespace RVT2LMV
             }
         }
 
-        public bool FileExistsAtAddtionalPath(string originalFn, ref string outFn)
+        public bool FileExistsAtAdditionalPath(string originalFn, ref string outFn)
         {
             if (originalFn.Contains("|")) return false;
             int idx;

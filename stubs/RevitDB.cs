@@ -427,7 +427,7 @@ namespace Autodesk.Revit.DB
 
     public class CameraInfo
     {
-        public bool IsPespective { get; set; }
+        public bool IsPerspective { get; set; }
         public double TargetDistance { get; set; } = 10;
         public double HorizontalExtent { get; set; } = 20;
         public double VerticalExtent { get; set; } = 10;

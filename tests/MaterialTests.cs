@@ -86,13 +86,13 @@ public class MaterialTests
         string name = Guid.NewGuid() + ".jpg";
         string beside = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), name);
         string found = null;
-        Assert.False(SysTextureMgr.Instance().FileExistsAtAddtionalPath("Mats/" + name, ref found));
+        Assert.False(SysTextureMgr.Instance().FileExistsAtAdditionalPath("Mats/" + name, ref found));
         File.WriteAllText(beside, "");
         try
         {
-            Assert.True(SysTextureMgr.Instance().FileExistsAtAddtionalPath("Mats/" + name, ref found));
+            Assert.True(SysTextureMgr.Instance().FileExistsAtAdditionalPath("Mats/" + name, ref found));
             Assert.Equal("file://" + beside.Replace("/" + name, "\\" + name), found);
-            Assert.False(SysTextureMgr.Instance().FileExistsAtAddtionalPath("Mats/" + name + "|1", ref found));
+            Assert.False(SysTextureMgr.Instance().FileExistsAtAdditionalPath("Mats/" + name + "|1", ref found));
         }
         finally
         {

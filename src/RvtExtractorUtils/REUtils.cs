@@ -140,7 +140,7 @@ namespace RVT2LMV.RvtExtractorUtils
 			return (double)num / Math.Pow(num2, 2.0);
 		}
 
-		public static ExternalServiceId getExternalServceIdForBuiltInPamater(BuiltInParameter bip)
+		public static ExternalServiceId getExternalServiceIdForBuiltInParameter(BuiltInParameter bip)
 		{
 			if (bip == BuiltInParameter.RBS_DUCT_FITTING_LOSS_METHOD_SERVER_PARAM)
 			{
