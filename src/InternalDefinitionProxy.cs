@@ -51,7 +51,6 @@ namespace RVT2LMV
 
 		public bool VariesAcrossGroups
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				return _cacheVariesAcrossGroups.Value;
@@ -60,7 +59,6 @@ namespace RVT2LMV
 
 		public bool Visible
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				return _cacheVisible.Value;
@@ -69,7 +67,6 @@ namespace RVT2LMV
 
 		public bool IsValidObject
 		{
-			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
 				return _internalDefinition.IsValidObject;
@@ -86,13 +83,11 @@ namespace RVT2LMV
 			return _internalDefinition.Id;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool InitializeVariesAcrossGroups()
 		{
 			return _internalDefinition.VariesAcrossGroups;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool InitializeVisible()
 		{
 			return _internalDefinition.Visible;
@@ -143,7 +138,7 @@ namespace RVT2LMV
 		}
 
 		[HandleProcessCorruptedStateExceptions]
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected override void Dispose(bool disposing)
 		{
 			base.Dispose(disposing);
 		}

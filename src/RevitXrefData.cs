@@ -21,7 +21,6 @@ namespace RVT2LMV
 
 		public bool IsPreparedLinkData
 		{
-			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			get
 			{
 				return m_isPreparedLinkData;

@@ -26,7 +26,6 @@ namespace RVT2LMV.RvtExtractorUtils
 			return s_inst;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public bool IsGuid(string str)
 		{
 			return m_guidReg.Match(str).Success;
@@ -58,7 +57,7 @@ namespace RVT2LMV.RvtExtractorUtils
 			return elem.LookupParameter(paramName);
 		}
 
-		public IList<Parameter> GetParameters(Element elem, [MarshalAs(UnmanagedType.U1)] bool extendedParameters)
+		public IList<Parameter> GetParameters(Element elem, bool extendedParameters)
 		{
 			List<Parameter> result = null;
 			if (elem != null)
