@@ -94,8 +94,7 @@ namespace RVT2LMV
                 return true;
             }
 
-            bool result = (cs1.m_transparency == cs2.m_transparency) && cs1.m_color.IsAlmostEqualTo(cs2.m_color);
-            return result;
+            return (cs1.m_transparency == cs2.m_transparency) && cs1.m_color.IsAlmostEqualTo(cs2.m_color);
         }
 
         public static bool operator !=(ColorSettings cs1, ColorSettings cs2)

@@ -87,9 +87,8 @@ namespace RVT2LMV
 
             if (m_pDB != null)
             {
-                var tmp = m_pDB;
-                PropertyDatabase.commitTransaction(tmp);
-                UnsafeBuffer.@delete((byte*)tmp, 8);
+                PropertyDatabase.commitTransaction(m_pDB);
+                UnsafeBuffer.@delete((byte*)m_pDB, 8);
 
                 m_pDB = null;
             }
@@ -135,72 +134,48 @@ namespace RVT2LMV
             if (m_elemCategoryTb != null)
             {
                 StdExtensions.clear(m_elemCategoryTb);
-                var categoryTable = m_elemCategoryTb;
-                if (categoryTable != null)
-                {
-                    StdExtensions.map.clear(categoryTable, categoryTable);
-                    UnsafeBuffer.@delete((byte*)categoryTable, 16);
-                }   
+                StdExtensions.map.clear(m_elemCategoryTb, m_elemCategoryTb);
+                UnsafeBuffer.@delete((byte*)m_elemCategoryTb, 16);
                 m_elemCategoryTb = null;
             }
 
             if (m_famNameTb != null)
             {
                 StdExtensions.clear(m_famNameTb);
-                var famNameTableRef = m_famNameTb;
-                if (famNameTableRef != null)
-                {
-                    StdExtensions.map.clear(famNameTableRef, famNameTableRef);
-                    UnsafeBuffer.@delete((byte*)famNameTableRef, 16);
-                }
+                StdExtensions.map.clear(m_famNameTb, m_famNameTb);
+                UnsafeBuffer.@delete((byte*)m_famNameTb, 16);
                 m_famNameTb = null;
             }
 
             if (m_propKeyMap != null)
             {
                 StdExtensions.clear(m_propKeyMap);
-                var propKeyMapRef = m_propKeyMap;
-                if (propKeyMapRef != null)
-                {
-                    StdExtensions.map.clear(propKeyMapRef, propKeyMapRef);
-                    UnsafeBuffer.@delete((byte*)propKeyMapRef, 16);
-                }    
+                StdExtensions.map.clear(m_propKeyMap, m_propKeyMap);
+                UnsafeBuffer.@delete((byte*)m_propKeyMap, 16);
                 m_propKeyMap = null;
             }
 
             if (m_linkedDocMap != null)
             {
                 StdExtensions.clear(m_linkedDocMap);
-                var linkedDocMapRef = m_linkedDocMap;
-                if (linkedDocMapRef != null)
-                {
-                    StdExtensions.map.clear(linkedDocMapRef, linkedDocMapRef);
-                    UnsafeBuffer.@delete((byte*)linkedDocMapRef, 16);
-                }   
+                StdExtensions.map.clear(m_linkedDocMap, m_linkedDocMap);
+                UnsafeBuffer.@delete((byte*)m_linkedDocMap, 16);
                 m_linkedDocMap = null;
             }
 
             if (m_elementFlagMap != null)
             {
                 StdExtensions.clear(m_elementFlagMap);
-                var elementFlagMap = m_elementFlagMap;
-                if (elementFlagMap != null)
-                {
-                    StdExtensions.map.clear(elementFlagMap, elementFlagMap);
-                    UnsafeBuffer.@delete((byte*)elementFlagMap, 16);
-                }
+                StdExtensions.map.clear(m_elementFlagMap, m_elementFlagMap);
+                UnsafeBuffer.@delete((byte*)m_elementFlagMap, 16);
                 m_elementFlagMap = null;
             }
 
             if (m_typeFilePair != null)
             {
                 StdExtensions.clear(m_typeFilePair);
-                var typeFilePair = m_typeFilePair;
-                if (typeFilePair != null)
-                {
-                    StdExtensions.map.clear(typeFilePair, typeFilePair);
-                    UnsafeBuffer.@delete((byte*)typeFilePair, 16);
-                }
+                StdExtensions.map.clear(m_typeFilePair, m_typeFilePair);
+                UnsafeBuffer.@delete((byte*)m_typeFilePair, 16);
                 m_typeFilePair = null;
             }
 

@@ -19,8 +19,6 @@ internal class InstanceCounter
 
     public uint Up()
     {
-        uint current = m_count;
-        m_count = current + 1u;
-        return current;
+        return m_count++;
     }
 }

@@ -27,12 +27,10 @@ namespace RVT2LMV
         private unsafe void ReleaseResources()
         {
             this.releaseConnectedPropertyCache();
-            std.ee* setPtr = this.m_pConnectedAssetCache;
-            if (setPtr != null)
+            if (this.m_pConnectedAssetCache != null)
             {
-                std.ee* valuePtr = setPtr;
-                Module1.yo(valuePtr);
-                Module1.delete(valuePtr, 0x10L);
+                Module1.yo(this.m_pConnectedAssetCache);
+                Module1.delete(this.m_pConnectedAssetCache, 0x10L);
                 this.m_pConnectedAssetCache = null;
             }
             (this.m_vgOverridesManager as IDisposable)?.Dispose();
@@ -52,9 +50,7 @@ namespace RVT2LMV
 
             m_indexForDefault3DMaterial = m_currentIndex;
 
-            VisibilityGraphicsOverridesManager mgr = new VisibilityGraphicsOverridesManager(dbdoc, view);
-
-            m_vgOverridesManager = mgr;
+            m_vgOverridesManager = new VisibilityGraphicsOverridesManager(dbdoc, view);
 
             m_vgOverridesManager.Setup();
 

@@ -139,10 +139,9 @@ namespace RVT2LMV
 
 		private unsafe void CacheCurve(Curve curve)
 		{
-			var tmp_nextNode = NativeHelpers.GetStackTop(m_nodeStacks);
 			// Reads the stack top as a 64-bit value and reinterprets it as the current tree node
 			// pointer, so this relies on 64-bit pointers.
-			m_nextNode = (autodesk.cloudplatform.package.InstanceTreeNode*)*(long*)tmp_nextNode;
+			m_nextNode = (autodesk.cloudplatform.package.InstanceTreeNode*)*(long*)NativeHelpers.GetStackTop(m_nodeStacks);
 			GraphicsStyle lineStyle = GetCurrentDocument().GetElement(curve.GraphicsStyleId) as GraphicsStyle;
 			Autodesk.Revit.DB.Category lineCategory = lineStyle?.GraphicsStyleCategory;
 			Autodesk.Revit.DB.Color lineColor = lineCategory?.LineColor;
@@ -183,8 +182,8 @@ namespace RVT2LMV
 					double parStart, parEnd;
 					if (curve.IsBound)
 					{
-						parStart = (Double)curve.GetEndParameter(0);
-						parEnd = (Double)curve.GetEndParameter(1);
+						parStart = curve.GetEndParameter(0);
+						parEnd = curve.GetEndParameter(1);
 					}
 					else
 					{
@@ -216,8 +215,8 @@ namespace RVT2LMV
 					double parStart, parEnd;
 					if (curve.IsBound)
 					{
-						parStart = (Double)curve.GetEndParameter(0);
-						parEnd = (Double)curve.GetEndParameter(1);
+						parStart = curve.GetEndParameter(0);
+						parEnd = curve.GetEndParameter(1);
 					}
 					else
 					{
@@ -275,8 +274,7 @@ namespace RVT2LMV
 
 			ViewOrientation3D view_orientation3D = m_view.GetOrientation();
 
-			float targetDist = (float)node_info.TargetDistance;
-			m_camera.TargetDistance = targetDist;
+			m_camera.TargetDistance = (float)node_info.TargetDistance;
 
 			if (isPerspective)
 			{
@@ -284,10 +282,7 @@ namespace RVT2LMV
 				double puV = node_info.TargetDistance * 2.0;
 				// fov = 2·atan(horizontalExtent / (2·targetDistance)), in radians. For example,
 				// extent 2 and distance 1 give 2·atan(1) = π/2.
-				double fovy = Math.Atan(horizontalExtent / puV) * 2.0;
-
-				float fov = (float)fovy;
-				m_camera.FOV = fov;
+				m_camera.FOV = (float)(Math.Atan(horizontalExtent / puV) * 2.0);
 			}
 			else
 			{
@@ -300,11 +295,9 @@ namespace RVT2LMV
 			m_camera.ForwardDirection.Set((float)view_orientation3D.ForwardDirection.X, (float)view_orientation3D.ForwardDirection.Y, (float)view_orientation3D.ForwardDirection.Z);
 			m_camera.UpDirection.Set((float)view_orientation3D.UpDirection.X, (float)view_orientation3D.UpDirection.Y, (float)view_orientation3D.UpDirection.Z);
 
-			float aspectRatio = (float)(node_info.HorizontalExtent / node_info.VerticalExtent);
-			m_camera.AspectRatio = aspectRatio;
+			m_camera.AspectRatio = (float)(node_info.HorizontalExtent / node_info.VerticalExtent);
 
-			float orthoHeight = (float)node_info.VerticalExtent;
-			m_camera.OrthoHeight = orthoHeight;
+			m_camera.OrthoHeight = (float)node_info.VerticalExtent;
 		}
 
 		private unsafe long LinkGNodeToPropertyDb(Element elem, autodesk.cloudplatform.package.InstanceTreeNode* pNode)

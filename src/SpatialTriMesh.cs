@@ -31,8 +31,7 @@ namespace RVT2LMV
         /// </summary>
         public bool IsValid()
         {
-            IList<RVT.XYZ> tempVertices = vertices;
-            if (tempVertices != null && this.facets != null && tempVertices.Count > 2 && this.facets.Count > 0)
+            if (vertices != null && this.facets != null && vertices.Count > 2 && this.facets.Count > 0)
                 return true;
             else
                 return false;

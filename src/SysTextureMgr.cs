@@ -41,7 +41,6 @@ namespace RVT2LMV
                 if (0 == strList.Count) return false;
                 strList[0] = strList[0].Replace('/', '\\');
                 int lastIndexOfSlash = strList[0].LastIndexOf('\\');
-                matName = null;
                 matName = strList[0].Substring(lastIndexOfSlash + 1);
 
                 string texPath3 = _systemTexturePath + "3\\Mats\\" + matName;
@@ -140,9 +139,7 @@ namespace RVT2LMV
             using RegistryKey materialKey = Registry.LocalMachine.OpenSubKey(pathKey);
             if (null != materialKey)
             {
-                string libPathKey = getMaterialLibraryRegistryKey();
-                string value = materialKey.GetValue(libPathKey) as string;
-                _systemTexturePath = value;
+                _systemTexturePath = materialKey.GetValue(getMaterialLibraryRegistryKey()) as string;
             }
 
             string additionalTexturePath = string.Empty;

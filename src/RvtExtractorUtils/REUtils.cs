@@ -134,9 +134,7 @@ namespace RVT2LMV.RvtExtractorUtils
 
 		public static double FileSizeInMBUnit(string filePath)
 		{
-			long num = new FileInfo(filePath).Length;
-			double num2 = 1024.0;
-			return (double)num / Math.Pow(num2, 2.0);
+			return new FileInfo(filePath).Length / Math.Pow(1024.0, 2.0);
 		}
 
 		public static ExternalServiceId getExternalServiceIdForBuiltInParameter(BuiltInParameter bip)
