@@ -84,21 +84,17 @@ namespace RVT2LMV.RvtExtractorUtils
 		{
 			List<RevitLinkInstance> list = new List<RevitLinkInstance>();
 			FilteredElementIterator filteredElementIterator = new FilteredElementCollector(hostDoc).WherePasses(new ElementClassFilter(typeof(RevitLinkInstance))).GetElementIterator();
-			if (filteredElementIterator.MoveNext())
+			while (filteredElementIterator.MoveNext())
 			{
-				do
+				if (filteredElementIterator.Current is RevitLinkInstance revitLinkInstance)
 				{
-					if (filteredElementIterator.Current is RevitLinkInstance revitLinkInstance)
+					Document linkDocument = revitLinkInstance.GetLinkDocument();
+					if (linkDocument != null)
 					{
-						Document linkDocument = revitLinkInstance.GetLinkDocument();
-						if (linkDocument != null)
-						{
-							list.Add(revitLinkInstance);
-							list.AddRange(GetLinkInstances(linkDocument));
-						}
+						list.Add(revitLinkInstance);
+						list.AddRange(GetLinkInstances(linkDocument));
 					}
 				}
-				while (filteredElementIterator.MoveNext());
 			}
 			return list;
 		}
