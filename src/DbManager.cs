@@ -72,7 +72,7 @@ namespace RVT2LMV
         /// Commits each pending transaction before its native object is deleted, so buffered writes
         /// are flushed first. Pointers are nulled so a second call skips the deletes.
         /// </summary>
-        unsafe void dispose()
+        unsafe void ReleaseResources()
         {
             // Cleanup unmanaged resources
             if (m_pTable != null)
@@ -546,7 +546,7 @@ namespace RVT2LMV
             // Native resources are released only on the explicit dispose path.
             if (disposing)
             {
-                dispose();
+                ReleaseResources();
             }
         }
 

@@ -148,9 +148,9 @@ namespace RVT2LMV
                     return null;
                 // Internal definitions get the derived proxy so that GetEnglishName can reach
                 // their BuiltInParameter.
-                if (definition is InternalDefinition defint)
+                if (definition is InternalDefinition internalDefinition)
                 {
-                    _cache[key] = new InternalDefinitionProxy(defint);
+                    _cache[key] = new InternalDefinitionProxy(internalDefinition);
                 }
                 else
                 {
@@ -181,9 +181,9 @@ namespace RVT2LMV
                 string str = null;
                 // Internal definitions get the English_USA label of their built-in parameter. Any
                 // other definition falls back to its Name as is.
-                if (defProxy is InternalDefinitionProxy id)
+                if (defProxy is InternalDefinitionProxy internalProxy)
                 {
-                    str = LabelUtils.GetLabelFor(id.BuiltInParameter, LanguageType.English_USA);
+                    str = LabelUtils.GetLabelFor(internalProxy.BuiltInParameter, LanguageType.English_USA);
                 }
                 else
                 {

@@ -324,7 +324,7 @@ namespace RVT2LMV
 
 		private bool CalculateIsCurrentElementCut()
 		{
-			bool IsIntersectsWithSectionBox = false;
+			bool intersectsSectionBox = false;
 			if (m_isSectionBoxEnabled)
 			{
 				var bbox = m_currElem.get_BoundingBox(null);
@@ -333,13 +333,13 @@ namespace RVT2LMV
 					// The element box is grown by 1e-8 so that a box only touching the section box
 					// still counts as intersecting.
 					NativeHelpers.ExpandBoundingBox(bbox, 1e-08);
-					IsIntersectsWithSectionBox = IsBoundingBoxIntersectWithSectionBox(bbox);
+					intersectsSectionBox = IsBoundingBoxIntersectWithSectionBox(bbox);
 				}
 			}
 			GC.KeepAlive(this);
 			// An element counts as cut if it reaches the section box or has cutting solids or void
 			// instances. Cut elements never share cached symbol geometry.
-			return IsIntersectsWithSectionBox
+			return intersectsSectionBox
 				|| SolidSolidCutUtils.GetCuttingSolids(m_currElem).Count > 0
 				|| InstanceVoidCutUtils.GetCuttingVoidInstances(m_currElem).Count > 0;
 		}
@@ -472,15 +472,15 @@ namespace RVT2LMV
 			{
 				// The new sub-instance index equals the current child count, so siblings are
 				// numbered 0, 1, 2 in arrival order.
-				var sigInstanceGeom = new InstanceGeometry(m_currentInstanceGeometry.SubInstanceCount);
+				var subInstanceGeom = new InstanceGeometry(m_currentInstanceGeometry.SubInstanceCount);
 
-				sigInstanceGeom.SymbolId = elementId.IntegerValue;
-				sigInstanceGeom.SymbolUniqueId = node.GetSymbolGeometryId().AsUniqueIdentifier();
-				sigInstanceGeom.Transform = node.GetTransform();
+				subInstanceGeom.SymbolId = elementId.IntegerValue;
+				subInstanceGeom.SymbolUniqueId = node.GetSymbolGeometryId().AsUniqueIdentifier();
+				subInstanceGeom.Transform = node.GetTransform();
 
-				m_currentInstanceGeometry.AddSubInstance(sigInstanceGeom);
+				m_currentInstanceGeometry.AddSubInstance(subInstanceGeom);
 				// Descends into the child. OnInstanceEnd moves back up through Parent.
-				m_currentInstanceGeometry = sigInstanceGeom;
+				m_currentInstanceGeometry = subInstanceGeom;
 				return RenderNodeAction.Proceed;
 			}
 		}
@@ -494,16 +494,16 @@ namespace RVT2LMV
 				// only geometry.
 				if (!string.IsNullOrEmpty(m_currentInstanceGeometry.SymbolUniqueId) && m_symbolGeometry.ContainsKey(m_currentInstanceGeometry.SymbolUniqueId) && !m_isCurrentElementCut)
 				{
-					var temp_SymbolGeometry = m_symbolGeometry[m_currentInstanceGeometry.SymbolUniqueId];
-					m_currentInstanceGeometry.Geometry = temp_SymbolGeometry.Geometry;
-					m_currentInstanceGeometry.CurvesList = temp_SymbolGeometry.CurvesList;
+					var symbolGeometry = m_symbolGeometry[m_currentInstanceGeometry.SymbolUniqueId];
+					m_currentInstanceGeometry.Geometry = symbolGeometry.Geometry;
+					m_currentInstanceGeometry.CurvesList = symbolGeometry.CurvesList;
 				}
 				else if (!string.IsNullOrEmpty(m_currentInstanceGeometry.SymbolUniqueId) && !m_symbolGeometry.ContainsKey(m_currentInstanceGeometry.SymbolUniqueId) && !m_isCurrentElementCut)
 				{
-					var temp_SymbolGeometry = new SymbolGeometry(m_currentInstanceGeometry.SymbolUniqueId);
-					temp_SymbolGeometry.Geometry = m_currentInstanceGeometry.Geometry;
-					temp_SymbolGeometry.CurvesList = m_currentInstanceGeometry.CurvesList;
-					m_symbolGeometry[m_currentInstanceGeometry.SymbolUniqueId] = temp_SymbolGeometry;
+					var symbolGeometry = new SymbolGeometry(m_currentInstanceGeometry.SymbolUniqueId);
+					symbolGeometry.Geometry = m_currentInstanceGeometry.Geometry;
+					symbolGeometry.CurvesList = m_currentInstanceGeometry.CurvesList;
+					m_symbolGeometry[m_currentInstanceGeometry.SymbolUniqueId] = symbolGeometry;
 				}
 
 				// An instance with no valid geometry and no transform is marked with the invalid
@@ -625,7 +625,7 @@ namespace RVT2LMV
 			Dispose(false);
 		}
 
-		private void CleanKeepAlive()
+		private void ReleaseResources()
 		{
 			m_messages.Clear();
 			(m_messages as IDisposable)?.Dispose();
@@ -650,7 +650,7 @@ namespace RVT2LMV
 			// releases native resources only.
 			if (disposing)
 			{
-				CleanKeepAlive();
+				ReleaseResources();
 			}
 			else
 			{
