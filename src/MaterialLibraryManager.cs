@@ -69,7 +69,7 @@ namespace RVT2LMV
 
                 // Create <app-id>
                 content = string.Format(@"LibraryPaths = {0}", Path.Combine(systemLibraryFolderPath, "assetlibrary_base.adsklib"));
-                string pathStr = string.Format(@"{0}", 2023u);
+                string pathStr = LibraryVersion;
                 pathStr = Path.Combine(tmpConfigFolderPath, pathStr);
                 StreamWriter sw1 = new System.IO.StreamWriter(pathStr);
                 sw1.Write(content);
