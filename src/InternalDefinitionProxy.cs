@@ -107,7 +107,7 @@ namespace RVT2LMV
 			: base(internalDefinition)
 		{
 			_internalDefinition = internalDefinition;
-			bool flag = false;
+			bool initialized = false;
 			try
 			{
 				_cacheBuiltInParameter = new Lazy<BuiltInParameter>(InitializeBuiltInParameter);
@@ -116,11 +116,11 @@ namespace RVT2LMV
 				_cacheVisible = new Lazy<bool>(InitializeVisible);
 				_cacheParameterTypeId = new Lazy<ForgeTypeId>(InitializeParameterTypeId);
 				_cacheTypeId = new Lazy<ForgeTypeId>(InitializeTypeId);
-				flag = true;
+				initialized = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!initialized)
 				{
 					base.Dispose(true);
 				}
