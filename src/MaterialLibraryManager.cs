@@ -4,7 +4,6 @@ using autodesk.cloudplatform.package;
 using autodesk.platform.assets;
 
 using log4net;
-using ExtractorUtility;
 
 namespace RVT2LMV
 {

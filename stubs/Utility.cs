@@ -1,6 +1,6 @@
 // Stand-in for the outside extractor utility libraries (Autodesk.ExtractorUtility, its Log part,
-// ExtractorUtility, Autodesk.RevitExtractor.Data): error codes, messages, settings, reporting,
-// timing and model information.
+// Autodesk.RevitExtractor.Data): error codes, messages, settings, reporting, timing and model
+// information.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -54,13 +54,6 @@ namespace Autodesk.ExtractorUtility.Log
             }
         }
     }
-}
-
-namespace ExtractorUtility
-{
-    // The add-in imports this namespace and takes nothing from it; a namespace exists in an
-    // assembly only through a type.
-    internal static class NamespaceAnchor { }
 }
 
 namespace Autodesk.RevitExtractor.Data
