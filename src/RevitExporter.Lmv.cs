@@ -126,6 +126,8 @@ namespace RVT2LMV
         /// </summary>
         private unsafe InstanceTreeNode* StackTopNode()
         {
+            // Reads the stack top as a 64-bit value and reinterprets it as the current tree node
+            // pointer, so this relies on 64-bit pointers.
             return (InstanceTreeNode*)*(long*)NativeHelpers.GetStackTop(m_nodeStacks);
         }
 

@@ -139,9 +139,7 @@ namespace RVT2LMV
 
 		private unsafe void CacheCurve(Curve curve)
 		{
-			// Reads the stack top as a 64-bit value and reinterprets it as the current tree node
-			// pointer, so this relies on 64-bit pointers.
-			m_nextNode = (autodesk.cloudplatform.package.InstanceTreeNode*)*(long*)NativeHelpers.GetStackTop(m_nodeStacks);
+			m_nextNode = StackTopNode();
 			GraphicsStyle lineStyle = GetCurrentDocument().GetElement(curve.GraphicsStyleId) as GraphicsStyle;
 			Autodesk.Revit.DB.Category lineCategory = lineStyle?.GraphicsStyleCategory;
 			Autodesk.Revit.DB.Color lineColor = lineCategory?.LineColor;
